@@ -72,7 +72,7 @@ namespace System
                         </root>
                         <appender name="RollingLogFileAppender" type="log4net.Appender.RollingFileAppender">
                           <encoding value="utf-8" />
-                          <file value="{Directory.GetCurrentDirectory()}\" />
+                          <file value="{Directory.GetCurrentDirectory()}{Path.DirectorySeparatorChar}" />
                           <appendToFile value="true" />
                           <maxSizeRollBackups value="30" />
                           <maximumFileSize value="5MB" />

@@ -56,6 +56,18 @@ namespace Tests
         }
 
         [Fact]
+        public void FirstUseWithoutConfigWritesDefaultAndLogsToDatedFile()
+        {
+            var folder = Directory.CreateTempSubdirectory().FullName;
+            RunExample(folder, "first", "second");
+            Assert.True(File.Exists(Path.Combine(folder, "log4net.config")));
+            var log = File.ReadAllText(Path.Combine(folder, DateTime.Now.ToString("yyyy-MM-dd") + ".log"));
+            var nl = Environment.NewLine;
+            Assert.Contains("【日志级别】INFO", log);
+            Assert.Contains($"【错误描述】{nl}first{nl}second{nl}", log);
+        }
+
+        [Fact]
         public void ExistingConfigIsTakenInOrderAndNoneIsWritten()
         {
             var folder = Directory.CreateTempSubdirectory().FullName;
