@@ -127,7 +127,7 @@ namespace System
             }
             // The logger comes from the named repository, so it uses only the settings loaded in
             // Init.
-            var log = LogManager.GetLogger(Repository, methodBase.GetType());
+            var log = LogManager.GetLogger(Repository, methodBase.DeclaringType);
 
             var message = FormatMessageString(ex, values);
 

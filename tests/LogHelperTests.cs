@@ -102,6 +102,17 @@ namespace Tests
         }
 
         [Fact]
+        public void LoggerIsTheClassDeclaringTheGivenMethod()
+        {
+            var marker = Guid.NewGuid().ToString();
+            LogHelper.Info(MethodBase.GetCurrentMethod(), "with " + marker);
+            LogHelper.Info("without " + marker);
+            var log = File.ReadAllText(LogFile);
+            Assert.Contains($"INFO Tests.LogHelperTests with {marker}", log);
+            Assert.Contains($"INFO System.LogHelper without {marker}", log);
+        }
+
+        [Fact]
         public void ExceptionBlocksComeOutermostFirstThenTheTextLines()
         {
             var marker = Guid.NewGuid().ToString();
